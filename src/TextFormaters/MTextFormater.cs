@@ -1,0 +1,300 @@
+using System;
+using System.Collections.Generic;
+using QUADATO.Harness.Common.Extensions;
+using QUADATO.Harness.Core.Exchange;
+using QUADATO.Harness.Core.Props;
+using QUADATO.Harness.Graphics;
+using QUADATO.Harness.Graphics.Renderables.Lib2D;
+using QUADATO.Harness.MathLib.Styling;
+using WW.Math;
+
+namespace QUADATO.Harness.Exchange.DXF.TextFormaters
+{
+    /// <summary>
+    /// Parses multi-line text: paragraph breaks, braced groups with their own formatting scope, and
+    /// backslash codes for colour, font, height, width and underline.
+    /// </summary>
+    internal class MTextFormater : FormaterBase
+    {
+        public MTextFormater(Point3D xy, string srcText, FlexColor defColor, FlexFont defFont, FlexSpacing spacing, TxtVLocation vLocation,
+            TxtHLocation hLocation, double rotation, double scale) : base(xy, srcText, defColor, defFont, vLocation,
+                hLocation, rotation,
+                scale, spacing)
+        {
+        }
+
+        protected override List<WordData> TransferToTexts(string srcText, FlexColor color, FlexFont font,
+            double scaleFactor, ref Point3D xyOffset, bool lineBreak)
+        {
+            int iBackSlash;
+            int iNextBrace;
+            int iContinue;
+
+            srcText = TranslateUnicodeChars(srcText);
+            // ^J, \P and \p all become line breaks before parsing, so later code only has to look
+            // for NewLine.
+            srcText = srcText.Replace("^J", Environment.NewLine);
+            srcText = srcText.Replace("\\P", Environment.NewLine);
+            srcText = srcText.Replace("\\p", Environment.NewLine);
+
+            List<WordData> texts = new List<WordData>();
+            // If the consumed part held a line break, one line break is put back in front of the
+            // remaining text so it still starts on a new line.
+            for (; srcText.Length > 0; srcText = srcText.Substring(0, iContinue).Contains(Environment.NewLine) ? Environment.NewLine + srcText.Substring(iContinue) : srcText.Substring(iContinue))
+            {
+                if (srcText.StartsWith("\\pi"))
+                {
+                    int iend = srcText.IndexOf(';');
+                    if (iend > 0)
+                    {
+                        string inl = srcText.Substring("\\pi".Length, iend - "\\pi".Length);
+                        // Dots are turned into commas before parsing with the current culture, so
+                        // the indent is read only where the comma is the decimal separator.
+                        if (float.TryParse(inl.Replace('.', ','), out float inm))
+                        {
+                            xyOffset.X += inm * scaleFactor;
+                        }
+
+                        // When the ';' is the last character the text is left unchanged.
+                        if (srcText.Length > iend + 1)
+                        {
+                            srcText = srcText.Substring(iend + 1);
+                        }
+                    }
+                }
+
+                int iNextBrace_ = IndexOfNonEscaped(srcText, '{');
+                int iBackSlash_ = srcText.IndexOf('\\');
+                if (iNextBrace_ < 0)
+                {
+                    iNextBrace_ = int.MaxValue;
+                }
+
+                if (iBackSlash_ < 0)
+                {
+                    iBackSlash_ = int.MaxValue;
+                }
+
+                // With no brace or backslash left, the rest is plain text and ends the loop.
+                if ((Math.Min(iNextBrace_, iBackSlash_) == int.MaxValue) && (srcText.Length > 0))
+                {
+                    AddText(texts, srcText, ref xyOffset, font, color, _spacing, lineBreak);
+                    break;
+                }
+
+                if (iNextBrace_ < iBackSlash_)
+                {
+                    iNextBrace = iNextBrace_;
+                    iNextBrace++;
+                    // Braces are matched by first unescaped '}', not by nesting depth, so nested
+                    // groups end at the inner closing brace; a missing brace makes Substring
+                    // throw.
+                    int iBracketClose = IndexOfNonEscaped(srcText, '}', iNextBrace);
+                    iContinue = iBracketClose + 1;
+                    string localText = srcText.Substring(iNextBrace, iBracketClose - iNextBrace);
+                    bool linebreak = LineBreakFollows(srcText, iBracketClose);
+                    // The group is parsed with copies of the current colour and font, so
+                    // formatting changes inside a group do not leak out, while the offset is
+                    // shared by reference.
+                    texts.AddRange(TransferToTexts(localText, color, font, scaleFactor, ref xyOffset, linebreak));
+                }
+                else
+                {
+                    iBackSlash = iBackSlash_ + 1;
+                    switch (srcText[iBackSlash])
+                    {
+                        case 'C':
+                            // Codes ending in ';' search from the start of the text, which assumes
+                            // no earlier ';' comes before the code.
+                            iContinue = srcText.IndexOf(';') + 1;
+                            color = BaseEntity.Aci2FlexColor(short.Parse(GetSubString(srcText, iBackSlash, iContinue)));
+                            break;
+                        case 'c':
+                            iContinue = srcText.IndexOf(';') + 1;
+                            color = BaseEntity.AcadRGB2FlexColor(int.Parse(GetSubString(srcText, iBackSlash, iContinue)));
+                            break;
+                        case 'F':
+                        case 'f':
+                            iContinue = srcText.IndexOf(';') + 1;
+                            string[] def;
+                            string sd = GetSubString(srcText, iBackSlash, iContinue);
+                            def = sd.Split('|');
+                            // Each flag field is a letter followed by a digit, as in "b1"; only a
+                            // '1' in the second position turns the flag on.
+                            bool bold = (def.Length > 1) && (def[1].Length > 1) && (def[1][1] == '1');
+                            bool ital = (def.Length > 2) && (def[2].Length > 1) && (def[2][1] == '1');
+                            bool under = (def.Length > 3) && (def[3].Length > 1) && (def[3][1] == '1');
+                            font = new FlexFont(def[0], font.Size, bold, ital, under) { WidthFactor = font.WidthFactor };
+                            break;
+                        case 'O':
+                        case 'o':
+                            iContinue = iBackSlash + 1;
+                            break;
+                        case 'L':
+                            iContinue = iBackSlash + 1;
+                            font = new FlexFont(font.FamilyName, font.Size, font.Bold,font.Italic,true) { WidthFactor = font.WidthFactor };
+                            break;
+                        case 'l':
+                            iContinue = iBackSlash + 1;
+                            font = new FlexFont(font.FamilyName, font.Size, font.Bold, font.Italic,false) { WidthFactor = font.WidthFactor };
+                            break;
+                        case 'H':
+                            iContinue = srcText.IndexOf(';', iBackSlash) + 1;
+
+                            // A trailing x or X marks a factor relative to the current size, so
+                            // "\H2x;" doubles it; without it the value is an absolute height
+                            // scaled into points.
+                            char lastCh = srcText[iContinue - 2];
+                            bool hasX = (lastCh == 'X') || (lastCh == 'x');
+                            string lastPart = hasX ? srcText.Substring(iBackSlash + 1, (iContinue - iBackSlash) - 3) : srcText.Substring(iBackSlash + 1, (iContinue - iBackSlash) - 2);
+                            float f = 0;
+                            ConvertProp.ParseSingle(lastPart, ref f);
+                            if (hasX)
+                            {
+                                font.Size *= f;
+                            }
+                            else
+                            {
+                                font.Size = GraphUtil.ToPt((float)(scaleFactor * f));
+                            }
+                            break;
+                        case '{':
+                        case '}':
+                            // An escaped brace is output as a literal character with default
+                            // spacing.
+                            AddText(texts, srcText[iBackSlash], ref xyOffset, font, color);
+                            iContinue = iBackSlash + 1;
+                            break;
+                        case 'W':
+                            iContinue = srcText.IndexOf(';') + 1;
+                            // A width value that does not parse leaves the previous width factor
+                            // in place.
+                            if (!TryParseFloat(GetSubString(srcText, iBackSlash, iContinue), out float parsedVal))
+                            {
+                                break;
+                            }
+                            font.WidthFactor=(parsedVal);
+                            break;
+                        case 'A':
+                            iContinue = srcText.IndexOf(';') + 1;
+                            // Alignment, overline and the Q/T codes are consumed but have no
+                            // effect on the output.
+                            break;
+                        case 'Q':
+                        case 'T':
+                            iContinue = iBackSlash + 1;
+                            break;
+                        default:
+                            Logger.Write($"MText: canot parse '\\{srcText[iBackSlash]}'");
+                            iContinue = iBackSlash + 1;
+                            break;
+                    }
+                }
+            }
+
+            return texts;
+        }
+
+
+        /// <summary>
+        /// True when a line break comes straight after the closing brace, so the group's last piece
+        /// moves the offset down instead of across.
+        /// </summary>
+        private static bool LineBreakFollows(string srcText, int iBracketClose)
+        {
+            return (srcText.Length > (iBracketClose + 1))
+                   && srcText.Substring(iBracketClose + 1).StartsWith(Environment.NewLine);
+        }
+
+        private static string GetSubString(string srcText, int iBackSlash, int iContinue)
+        {
+            return srcText.Substring(iBackSlash + 1, iContinue - iBackSlash - 2);
+        }
+
+
+        private bool TryParseFloat(string text, out float val)
+        {
+            return float.TryParse(text,
+                System.Globalization.NumberStyles.Float,
+                System.Globalization.CultureInfo.InvariantCulture,
+                out val);
+        }
+
+
+        private static void AddText(List<WordData> txts, char ch, ref Point3D xyOffset, FlexFont font,
+            FlexColor color)
+        {
+            AddText(txts, new string(ch, 1), ref xyOffset, font, color, FlexSpacing.Default,false);
+        }
+
+        /// <summary>
+        /// A piece followed by a line break moves the offset by its height; otherwise by its width.
+        /// </summary>
+        private static void AddText(List<WordData> txts, string text, ref Point3D xyOffset, FlexFont font,
+            FlexColor color, FlexSpacing spacing, bool lineBreak)
+        {
+            font = FlexFont.CorrectIvalidFont(font);
+            WordData wd = new WordData(xyOffset, text, font, color, spacing);
+            txts.Add(wd);
+            if (lineBreak)
+            {
+                xyOffset.Y += wd.GetTextSize().Y;
+            }
+            else
+            {
+                xyOffset.X += wd.GetTextSize().X;
+            }
+        }
+
+
+        /// <summary>
+        /// A character counts as escaped only when it is directly preceded by a backslash, so a
+        /// double backslash before it still hides it.
+        /// </summary>
+        private static int IndexOfNonEscaped(string srcText, char ch, int startIndex = 0)
+        {
+            int length = srcText.Length;
+            char[] chars = srcText.ToCharArray();
+            char prev = '\0';
+            for (int i = startIndex; i < length; i++)
+            {
+                char curr = chars[i];
+                if ((curr == ch) && (prev != '\\'))
+                {
+                    return i;
+                }
+
+                prev = curr;
+            }
+
+            return -1;
+        }
+
+
+        /// <summary>
+        /// Plain-text version for display: removes colour, font, underline/overline codes and
+        /// braces, and turns \P into \n; other codes are kept.
+        /// </summary>
+        public static string GetText(string from)
+        {
+            if ((from == null) || (from.Length == 0))
+            {
+                return "";
+            }
+
+            string stripped = from.Replace("\\P", "\n");
+            System.Text.RegularExpressions.Regex fontRx = new System.Text.RegularExpressions.Regex(@"\\[C]\d{1,3};",
+                System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            stripped = fontRx.Replace(stripped, "");
+            fontRx = new System.Text.RegularExpressions.Regex(@"\\[f][^;]*;",
+                System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            stripped = fontRx.Replace(stripped, "");
+            fontRx = new System.Text.RegularExpressions.Regex(@"\\[LO]",
+                System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            stripped = fontRx.Replace(stripped, "");
+            fontRx = new System.Text.RegularExpressions.Regex(@"[\{\}]", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            stripped = fontRx.Replace(stripped, "");
+            return stripped;
+        }
+    }
+}
