@@ -106,9 +106,9 @@ namespace QUADATO.Harness.Exchange.DXF
             _progress.EndProgress();
             Logger.Finish();
 
-            // Anything except Success, such as a cancelled or partial import, returns null and not
-            // a partial symbol.
-            if (OperationResult != ExchangeResult.Success)
+            // Anything except Ok, such as a cancelled or partial import, returns null and not a
+            // partial symbol.
+            if (OperationResult != ExchangeResult.Ok)
             {
                 return null;
             }
@@ -144,7 +144,8 @@ namespace QUADATO.Harness.Exchange.DXF
         private void br_Updated(object sender, EventArgs e)
         {
             // The float casts avoid integer division; with _progMax still zero the result is NaN
-            // or infinity.
+            // or infinity. Each attached root that has been drawn counts one step.
+            _progCur++;
             OnProgress((float) _progCur/(float) _progMax, null);
         }
 
