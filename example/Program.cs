@@ -89,7 +89,7 @@ namespace Example
                         break;
                 }
                 foreach (var entity in ((QUADATO.Harness.Graphics.Renderables.Lib2D.ImportedVectorSubSymbol)child).Entities)
-                    Console.WriteLine("  " + entity);
+                    Console.WriteLine("  " + entity + (entity.Visible ? "" : " (invisible)"));
             }
         }
 

@@ -58,5 +58,72 @@ namespace Tests
             Near(new Point3(0.21f, 0, 0), arc.First());
             Near(new Point3(0.2f, 0.01f, 0), arc.Last());
         }
+    
+
+        [Fact]
+        public void Import2D_gives_every_entity_kind_with_its_styles()
+        {
+            var importer = Plugin.Get<IImportSymbol>();
+            var groups = Groups(importer.Import2D(Plugin.Data("all.dxf")));
+            Assert.Equal(ExchangeResult.Ok, importer.OperationResult);
+            var all = groups.SelectMany(g => g.Entities.Select(e => new { g, e })).ToList();
+            T Single<T>(System.Func<T, bool> where) where T : BaseEntity => all.Select(x => x.e).OfType<T>().Single(where);
+            ImportedVectorSubSymbol GroupOf(BaseEntity e) => all.Single(x => x.e == e).g;
+
+            // ACAD_SORTENTS puts the true-colour circle before the line that comes first in the file.
+            var circle = (EntNurbsCurve)groups[0].Entities.Single();
+            Assert.Equal(new FlexColor(System.Drawing.Color.FromArgb(0x12, 0x34, 0x56)), ((IImportedVectorGraphicsRenderable)groups[0]).Color);
+            Assert.All(Samples(circle), p => Near(0.025, System.Math.Sqrt((p.x - 0.05) * (p.x - 0.05) + (p.y - 0.05) * (p.y - 0.05))));
+
+            // ELLIPSE: half of a 20 x 10 mm ellipse round (300 mm, 0).
+            var ellipse = Samples(Single<EntNurbsCurve>(c => Near(c.ControlPoints[0], 0.32f, 0))).ToList();
+            Near(new Point3(0.3f, 0.01f, 0), ellipse[5]);
+            Near(new Point3(0.28f, 0, 0), ellipse.Last());
+
+            // LWPOLYLINE: a semicircle bulge, then straight closed segments, 2 mm constant width.
+            var lw = Single<EntPolyLine>(p => Near(p.Points[0], 0.01f, 0.1f));
+            Assert.Equal(3, lw.Points.Count);
+            Near(0.002, ((IImportedVectorGraphicsRenderable)GroupOf(lw)).Width);
+            Near(new Point3(0.005f, 0.095f, 0), Samples(Single<EntNurbsCurve>(c => Near(c.ControlPoints[0], 0, 0.1f))).ElementAt(5));
+
+            // POLYLINE 2D closed, 3D flattened, SPLINE by control points and by fit points, 3DFACE closed.
+            Assert.Equal(4, Single<EntPolyLine>(p => Near(p.Points[0], 0, 0.2f)).Points.Count);
+            Near(new Point3(0.01f, 0.3f, 0), Single<EntPolyLine>(p => Near(p.Points[0], 0, 0.3f)).Points[1]);
+            Assert.Equal(new[] { 1f, 0.5f, 1f }, Single<EntNurbsCurve>(c => Near(c.ControlPoints[0], 0, 0.4f)).Weights);
+            Assert.Equal(4, Single<EntPolyLine>(p => Near(p.Points[0], 0, 0.5f)).Points.Count);
+            Assert.Equal(5, Single<EntPolyLine>(p => Near(p.Points[0], 0, 0.8f)).Points.Count);
+
+            // TEXT: %%U underlines, %%D is the degree sign, rotated a quarter turn; Middle centres on point 2.
+            var ab = Single<EntText>(t => t.Text == "AB\u00b0");
+            Assert.True(ab.Font.Underlined);
+            Near(System.Math.PI / 2, ab.Direction);
+            Near(new Point3(-0.005f, 0.6f, 0), ab.Position);
+            var mid = Single<EntText>(t => t.Text == "mid");
+            Near(0.6525, mid.Position.y);
+
+            // MTEXT: \C1; gives red inside its group only; LEADER ends at its MTEXT's insertion point.
+            Assert.Equal(BaseEntity.Aci2FlexColor(1), ((IImportedVectorTextRenderable)GroupOf(Single<EntText>(t => t.Text == "red"))).Color);
+            Near(new Point3(0.02f, 1.11f, 0), Single<EntLeader>(l => true).Vertices.Last());
+
+            // POINT as a circle marker; HATCH with a predefined pattern and a solid one with edge boundaries.
+            Assert.Equal(MSymbol.Circle, ((IImportedVectorGraphicsRenderable)GroupOf(Single<EntMarker>(m => true))).MarkerSymbol);
+            Assert.Equal(FPattern.horizontal, Single<EntFill>(f => f.FillStyle.Pattern != FPattern.solid).FillStyle.Pattern);
+            var solid = Single<EntFill>(f => f.FillStyle.Pattern == FPattern.solid).Boundaries.Single();
+            Assert.Contains(solid, p => p.x < -0.0024f);
+
+            // DIMENSION: the measured "<>" in millimetres, aligned and horizontal.
+            Assert.Equal(new[] { "100mm", "L=100mm" }, all.Select(x => x.e).OfType<EntDimLine>().Select(d => d.Text));
+
+            // INSERT of a nested block, scaled 2 and turned 90 degrees at (100, 1400); the blue circle in it.
+            var inner = Single<EntNurbsCurve>(c => Near(c.ControlPoints[0], 0.1f, 1.4f) && c.Degree == 1);
+            Near(new Point3(0.1f, 1.42f, 0), Samples(inner).Last());
+            Assert.Equal(BaseEntity.Aci2FlexColor(5), ((IImportedVectorGraphicsRenderable)GroupOf(Single<EntNurbsCurve>(c => Near(c.ControlPoints[0], 0.1f, 1.41f)))).Color);
+            Near(new Point3(0.04f, 1.5f, 0), Samples(Single<EntNurbsCurve>(c => Near(c.ControlPoints[0], 0, 1.5f))).Last());
+
+            // Lines on an off layer, on a frozen layer and marked invisible are kept but hidden.
+            Assert.Equal(3, all.Count(x => !x.e.Visible));
+        }
+
+        private static bool Near(Point3 p, float x, float y) => System.Math.Abs(p.x - x) < 1e-6 && System.Math.Abs(p.y - y) < 1e-6;
     }
 }
