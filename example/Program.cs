@@ -71,7 +71,7 @@ namespace Example
 
         private static void Print(IImportedVectorSymbol symbol)
         {
-            Console.WriteLine("symbol: " + symbol.Name);
+            Console.WriteLine("symbol: " + symbol.Name + " (" + symbol.GetType().Name + ")");
             foreach (IRenderable child in ((IRenderable)symbol).Children)
             {
                 switch (child)

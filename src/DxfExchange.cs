@@ -80,6 +80,7 @@ namespace QUADATO.Harness.Exchange.DXF
             _progress.BeginProgress(Singleton<LRS>.Instance["Importing", "Importing"], true);
             try
             {
+                transformer.RegisterGlobalEventHandlers();
                 Logger.Write("Starting drawing import");
                 Logger.IncreaseIndentationLevel();
                 // A failed read or transform is caught below and turned into an Error result, so
@@ -97,6 +98,7 @@ namespace QUADATO.Harness.Exchange.DXF
             }
             finally
             {
+                transformer.UnregisterGlobalEventHandlers();
                 Logger.Write("Import finished: {0}".FormatMe(OperationResult));
                 Logger.DecreaseIndentationLevel();
             }

@@ -5,6 +5,8 @@ using System.Reflection;
 using QUADATO.Harness.Common.Interfaces;
 using QUADATO.Harness.Common.IoC;
 
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     /// <summary>Loads the plug-in once, as the host does, with a progress sink the tests can steer.</summary>
