@@ -7,7 +7,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
-using System.Text.RegularExpressions;
 using WW.Cad.Model;
 using WW.Cad.Model.Entities;
 using WW.Cad.Model.Objects;
@@ -111,8 +110,6 @@ namespace WW.Cad.IO
                 if (!int.TryParse(codeLine, NumberStyles.Integer, CultureInfo.InvariantCulture, out int code))
                     throw new InvalidDataException($"Not an ASCII DXF file: line {i + 1} is not a group code.");
                 string value = lines[i + 1].TrimEnd('\r');
-                if (value.Contains("\\U+"))
-                    value = Regex.Replace(value, @"\\U\+([0-9A-Fa-f]{4})", m => ((char)Convert.ToInt32(m.Groups[1].Value, 16)).ToString());
                 // Text values keep their spaces.
                 yield return new Group(code, code == 1 || code == 3 ? value : value.Trim());
                 if (code == 0 && value.Trim() == "EOF")

@@ -20,8 +20,7 @@ namespace QUADATO.Harness.Core.Exchange
             ImportantMessages = 1,
             Messages = 2,
             Errors = 4,
-            Warnings = 8,
-            Verbose = 16
+            Warnings = 8
         }
 
         private static Verbosity level = Verbosity.ImportantMessages | Verbosity.Errors | Verbosity.Warnings;
@@ -29,7 +28,7 @@ namespace QUADATO.Harness.Core.Exchange
 
         private static bool ShowsMessages => (level & (Verbosity.Messages | Verbosity.ImportantMessages)) != 0;
 
-        private static bool ShowsVerbose => (level & Verbosity.Verbose) != 0 || Common.Log.Verbose;
+        private static bool ShowsVerbose => Common.Log.Verbose;
 
         public static void Init(Verbosity v)
         {
