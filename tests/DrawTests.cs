@@ -38,7 +38,7 @@ namespace Tests
                 // The drawing, texts included, at 120 dots per inch.
                 Assert.InRange(bitmap.Width, (int)((150 + radius) * 120 / 25.4), (int)((150 + radius) * 120 / 25.4) + 5);
                 Assert.InRange(bitmap.Height, (int)(70 * 120 / 25.4), (int)(95 * 120 / 25.4));
-                var pixels = Enumerable.Range(0, bitmap.Height).SelectMany(y => Enumerable.Range(0, bitmap.Width).Select(x => bitmap.GetPixel(x, y)));
+                var pixels = Plugin.Pixels(bitmap);
                 Assert.Contains(pixels, c => c.B > 200 && c.R < 100);
                 Assert.True(pixels.Count(c => c.R < 100 && c.G < 100 && c.B < 100) > 500);
             }

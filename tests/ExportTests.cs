@@ -21,11 +21,13 @@ namespace Tests
     {
         private static readonly string Dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "export-tests")).FullName;
 
+        private static SymbolOutputFormat Format(string file) =>
+            (SymbolOutputFormat)Enum.Parse(typeof(SymbolOutputFormat), Path.GetExtension(file).Substring(1), true);
+
         private static string Export(IRenderable symbol, string file)
         {
             string path = Path.Combine(Dir, file);
-            var format = (SymbolOutputFormat)Enum.Parse(typeof(SymbolOutputFormat), Path.GetExtension(file).Substring(1), true);
-            Assert.True(Plugin.Get<IExportSymbol>().Export(symbol, path, format, false));
+            Assert.True(Plugin.Get<IExportSymbol>().Export(symbol, path, Format(file), false));
             return path;
         }
 
@@ -79,7 +81,7 @@ namespace Tests
                 {
                     // 210 x 75 mm at 120 dots per inch, with the red line and the green circle drawn.
                     Assert.Equal(new Size(992, 354), bitmap.Size);
-                    var pixels = Enumerable.Range(0, bitmap.Height).SelectMany(y => Enumerable.Range(0, bitmap.Width).Select(x => bitmap.GetPixel(x, y)));
+                    var pixels = Plugin.Pixels(bitmap);
                     Assert.Contains(pixels, c => c.R > 200 && c.G < 100 && c.B < 100);
                     Assert.Contains(pixels, c => c.G > 200 && c.R < 100 && c.B < 100);
                 }
@@ -88,9 +90,8 @@ namespace Tests
 
         private static void WriteModel(DxfModel model, string file)
         {
-            var format = (SymbolOutputFormat)Enum.Parse(typeof(SymbolOutputFormat), Path.GetExtension(file).Substring(1), true);
             typeof(DxfExchange).GetMethod("WriteModel", BindingFlags.NonPublic | BindingFlags.Instance)
-                .Invoke(new DxfExchange(false), new object[] { model, Path.Combine(Dir, file), format, false });
+                .Invoke(new DxfExchange(false), new object[] { model, Path.Combine(Dir, file), Format(file), false });
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using QUADATO.Harness.Common.Interfaces;
 using QUADATO.Harness.Common.IoC;
@@ -21,6 +22,9 @@ namespace Tests
         }
 
         public static T Get<T>() => SimpleIoCContainer.GetInstance<T>();
+
+        public static IEnumerable<System.Drawing.Color> Pixels(System.Drawing.Bitmap bitmap) =>
+            Enumerable.Range(0, bitmap.Height).SelectMany(y => Enumerable.Range(0, bitmap.Width).Select(x => bitmap.GetPixel(x, y)));
 
         public static string Data(string name) => Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "data", name);
     }
