@@ -260,33 +260,37 @@ namespace WW.Cad.Drawing
                 ? knots.ToArray()
                 : Enumerable.Range(0, n + p + 1).Select(i => i <= p ? 0 : i >= n ? 1 : (double)(i - p) / (n - p)).ToArray();
             bool rational = weights != null && weights.Count == n && weights.All(w => w > 0);
-            var d = new Vector4D[p + 1];
             int samples = Min(1000, Max(32, 8 * n * p));
             var result = new List<Point3D>(samples + 1);
             for (int s = 0; s <= samples; s++)
-            {
-                double t = s == samples ? u[n] : u[p] + (u[n] - u[p]) * s / samples;
-                int k = p;
-                while (k < n - 1 && u[k + 1] <= t)
-                    k++;
-                for (int j = 0; j <= p; j++)
-                {
-                    Point3D c = control[j + k - p];
-                    double w = rational ? weights[j + k - p] : 1;
-                    d[j] = new Vector4D(c.X * w, c.Y * w, c.Z * w, w);
-                }
-                for (int r = 1; r <= p; r++)
-                {
-                    for (int j = p; j >= r; j--)
-                    {
-                        double lo = u[j + k - p], hi = u[j + 1 + k - r], a = hi > lo ? (t - lo) / (hi - lo) : 0;
-                        Vector4D d0 = d[j - 1], d1 = d[j];
-                        d[j] = new Vector4D((1 - a) * d0.X + a * d1.X, (1 - a) * d0.Y + a * d1.Y, (1 - a) * d0.Z + a * d1.Z, (1 - a) * d0.W + a * d1.W);
-                    }
-                }
-                result.Add(new Point3D(d[p].X / d[p].W, d[p].Y / d[p].W, d[p].Z / d[p].W));
-            }
+                result.Add(PointAt(control, rational ? weights : null, u, p, s == samples ? u[n] : u[p] + (u[n] - u[p]) * s / samples));
             return result;
+        }
+
+        /// <summary>One point at t by de Boor's algorithm; no weights means all 1, a zero total weight counts as 1.</summary>
+        internal static Point3D PointAt(IList<Point3D> control, IList<double> weights, IList<double> u, int p, double t)
+        {
+            int n = control.Count, k = p;
+            while (k < n - 1 && u[k + 1] <= t)
+                k++;
+            var d = new Vector4D[p + 1];
+            for (int j = 0; j <= p; j++)
+            {
+                Point3D c = control[j + k - p];
+                double w = weights != null ? weights[j + k - p] : 1;
+                d[j] = new Vector4D(c.X * w, c.Y * w, c.Z * w, w);
+            }
+            for (int r = 1; r <= p; r++)
+            {
+                for (int j = p; j >= r; j--)
+                {
+                    double lo = u[j + k - p], hi = u[j + 1 + k - r], a = hi != lo ? (t - lo) / (hi - lo) : 0;
+                    Vector4D d0 = d[j - 1], d1 = d[j];
+                    d[j] = new Vector4D((1 - a) * d0.X + a * d1.X, (1 - a) * d0.Y + a * d1.Y, (1 - a) * d0.Z + a * d1.Z, (1 - a) * d0.W + a * d1.W);
+                }
+            }
+            double wt = d[p].W == 0 ? 1 : d[p].W;
+            return new Point3D(d[p].X / wt, d[p].Y / wt, d[p].Z / wt);
         }
     }
 }

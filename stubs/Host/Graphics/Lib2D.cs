@@ -163,38 +163,10 @@ namespace QUADATO.Harness.Graphics.Renderables.Lib2D
         /// <summary>Point of the rational curve by de Boor's algorithm; t is clamped to the valid knot range.</summary>
         public Point3 PointAt(float t)
         {
-            int p = Degree, n = _points.Length;
-            t = Math.Max(_knots[p], Math.Min(_knots[n], t));
-            int k = p;
-            while (k < n - 1 && _knots[k + 1] <= t)
-            {
-                k++;
-            }
-            var d = new double[p + 1, 4];
-            for (int j = 0; j <= p; j++)
-            {
-                Point3 c = _points[j + k - p];
-                double w = _weights[j + k - p];
-                d[j, 0] = c.x * w;
-                d[j, 1] = c.y * w;
-                d[j, 2] = c.z * w;
-                d[j, 3] = w;
-            }
-            for (int r = 1; r <= p; r++)
-            {
-                for (int j = p; j >= r; j--)
-                {
-                    int i = j + k - p;
-                    double denom = _knots[i + p - r + 1] - _knots[i];
-                    double a = denom == 0 ? 0 : (t - _knots[i]) / denom;
-                    for (int c = 0; c < 4; c++)
-                    {
-                        d[j, c] = (1 - a) * d[j - 1, c] + a * d[j, c];
-                    }
-                }
-            }
-            double wt = d[p, 3] == 0 ? 1 : d[p, 3];
-            return new Point3((float)(d[p, 0] / wt), (float)(d[p, 1] / wt), (float)(d[p, 2] / wt));
+            t = Math.Max(_knots[Degree], Math.Min(_knots[_points.Length], t));
+            WW.Math.Point3D r = WW.Cad.Drawing.Nurbs.PointAt(_points.Select(c => new WW.Math.Point3D(c.x, c.y, c.z)).ToList(),
+                _weights.Select(w => (double)w).ToList(), _knots.Select(k => (double)k).ToList(), Degree, t);
+            return new Point3((float)r.X, (float)r.Y, (float)r.Z);
         }
 
         public override void TransformBy(Matrix4 m)
