@@ -36,13 +36,17 @@ namespace Tests
             var underline = MText("{\\Lunder}\\lplain");
             Assert.True(underline[0].Font.Underlined);
             Assert.False(underline[1].Font.Underlined);
+            var words = MText("First line\\PSecond {\\Ltext}");
+            Assert.Equal(new[] { "First line" + System.Environment.NewLine + "Second ", "text" }, words.Select(t => t.Text));
+            Assert.True(words[1].Font.Underlined);
             Assert.Equal("\u00f81 \u00b0 \u00b1 \u00b0", MText("%%C1 %%D %%P \\U+00B0").Single().Text);
             Assert.Equal("a\nb", MTextFormater.GetText("{\\C1;a}\\Pb"));
         }
 
         [Fact]
-        public void Text_percent_u_toggles_underline_for_the_rest()
+        public void Text_percent_codes_take_either_case_and_percent_u_toggles_underline_for_the_rest()
         {
+            Assert.Equal("Plan \u00f820 room", new TextFormater(Point3D.Zero, "Plan %%c20 room", BaseEntity.Aci2FlexColor(3), Font, TxtVLocation.Top, TxtHLocation.Left, 0, 1).Texts.Keys.Single().Text);
             var texts = new TextFormater(Point3D.Zero, "ab%%Ucd", BaseEntity.Aci2FlexColor(3), Font, TxtVLocation.Top, TxtHLocation.Left, 0, 1).Texts.Keys.ToArray();
             Assert.Equal(new[] { "ab", "cd" }, texts.Select(t => t.Text));
             Assert.False(texts[0].Font.Underlined);

@@ -86,10 +86,11 @@ namespace Tests
             Near(0.002, ((IImportedVectorGraphicsRenderable)GroupOf(lw)).Width);
             Near(new Point3(0.005f, 0.095f, 0), Samples(Single<EntNurbsCurve>(c => Near(c.ControlPoints[0], 0, 0.1f))).ElementAt(5));
 
-            // POLYLINE 2D closed, 3D flattened, SPLINE by control points and by fit points, 3DFACE closed.
+            // POLYLINE 2D closed, 3D flattened, SPLINE by control points (weights 1 where none are given) and by fit points, 3DFACE closed.
             Assert.Equal(4, Single<EntPolyLine>(p => Near(p.Points[0], 0, 0.2f)).Points.Count);
             Near(new Point3(0.01f, 0.3f, 0), Single<EntPolyLine>(p => Near(p.Points[0], 0, 0.3f)).Points[1]);
             Assert.Equal(new[] { 1f, 0.5f, 1f }, Single<EntNurbsCurve>(c => Near(c.ControlPoints[0], 0, 0.4f)).Weights);
+            Assert.Equal(new[] { 1f, 1f, 1f, 1f }, Single<EntNurbsCurve>(c => Near(c.ControlPoints[0], 0, 0.45f)).Weights);
             Assert.Equal(4, Single<EntPolyLine>(p => Near(p.Points[0], 0, 0.5f)).Points.Count);
             Assert.Equal(5, Single<EntPolyLine>(p => Near(p.Points[0], 0, 0.8f)).Points.Count);
 

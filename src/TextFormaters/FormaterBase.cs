@@ -155,13 +155,14 @@ namespace QUADATO.Harness.Exchange.DXF.TextFormaters
 
 
         /// <summary>
-        /// Replaces the %%C, %%D and %%P codes, then each \U escape, with the matching character;
+        /// Replaces the %%C, %%D and %%P codes in either case, then each \U escape, with the matching character;
         /// every \U must be followed by exactly four digits (after an optional '+' meaning hex), or
         /// Substring and Parse throw.
         /// </summary>
         protected string TranslateUnicodeChars(string srcText)
         {
             UnicodeEncoding unicode = new UnicodeEncoding();
+            srcText = srcText.Replace("%%c", "%%C").Replace("%%d", "%%D").Replace("%%p", "%%P");
             srcText = srcText.Replace("%%C", unicode.GetString(new byte[]
             {
                 248,

@@ -82,6 +82,16 @@ namespace QUADATO.Harness.Exchange.DXF.TextFormaters
                     break;
                 }
 
+                // Plain text before the next brace or backslash becomes a piece of its own.
+                int iText = Math.Min(iNextBrace_, iBackSlash_);
+                if (iText > 0)
+                {
+                    AddText(texts, srcText.Substring(0, iText), ref xyOffset, font, color, _spacing, false);
+                    srcText = srcText.Substring(iText);
+                    iNextBrace_ -= iText;
+                    iBackSlash_ -= iText;
+                }
+
                 if (iNextBrace_ < iBackSlash_)
                 {
                     iNextBrace = iNextBrace_;

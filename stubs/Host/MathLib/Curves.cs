@@ -283,9 +283,10 @@ namespace QUADATO.Harness.MathLib.Utils
 
     public static class MathUtils
     {
-        public static float[] GenerateSequence(float start, float step, int count)
+        /// <summary>Count values evenly spaced from first to last; (1, 1, n) gives n ones.</summary>
+        public static float[] GenerateSequence(float first, float last, int count)
         {
-            return Enumerable.Range(0, Math.Max(0, count)).Select(i => start + step * i).ToArray();
+            return Enumerable.Range(0, Math.Max(0, count)).Select(i => count == 1 ? first : first + (last - first) * i / (count - 1)).ToArray();
         }
 
         public static bool IsCloseToZero(this double v, double eps = 1e-10)
