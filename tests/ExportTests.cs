@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using QUADATO.Harness.Core.Exchange;
 using QUADATO.Harness.Exchange.DXF;
 using QUADATO.Harness.Graphics.Interfaces;
 using QUADATO.Harness.Graphics.Renderables;
@@ -34,7 +36,7 @@ namespace Tests
         private static IRenderable Import(string drawing) => (IRenderable)Plugin.Get<IImportSymbol>().Import2D(Plugin.Data(drawing));
 
         [Fact]
-        public void Export_to_dxf_and_import_again_gives_the_same_curves_and_styles()
+        public void Export_to_dxf_and_import_again_gives_the_same_curves_styles_and_multi_line_texts()
         {
             var before = ImportTests.Groups((IImportedVectorSymbol)Import("lines.dxf"));
             var after = ImportTests.Groups(Plugin.Get<IImportSymbol>().Import2D(Export(Import("lines.dxf"), "lines.dxf")));
@@ -52,6 +54,15 @@ namespace Tests
                 for (int i = 0; i < expected.Count; i++)
                     ImportTests.Near(expected[i], actual[i]);
             }
+
+            // A line break in a text is written in caret notation and read back; the dimensions' texts come back as texts too.
+            string[] Texts(IImportedVectorSymbol symbol) => ImportTests.Groups(symbol).SelectMany(g => g.Entities.OfType<EntText>()).Select(t => t.Text).ToArray();
+            var importer = Plugin.Get<IImportSymbol>();
+            var texts = Texts((IImportedVectorSymbol)Import("all.dxf"));
+            Assert.Contains(texts, t => t.Contains("\n"));
+            var again = importer.Import2D(Export(Import("all.dxf"), "all.dxf"));
+            Assert.Equal(ExchangeResult.Ok, importer.OperationResult);
+            Assert.Superset(new HashSet<string>(texts), new HashSet<string>(Texts(again)));
         }
 
         [Fact]

@@ -7,6 +7,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using WW.Cad.Model;
 using WW.Cad.Model.Entities;
 using WW.Cad.Model.Objects;
@@ -109,7 +110,9 @@ namespace WW.Cad.IO
                 string codeLine = lines[i].Trim();
                 if (!int.TryParse(codeLine, NumberStyles.Integer, CultureInfo.InvariantCulture, out int code))
                     throw new InvalidDataException($"Not an ASCII DXF file: line {i + 1} is not a group code.");
-                string value = lines[i + 1].TrimEnd('\r');
+                // Caret notation: "^ " is a caret, ^@ to ^_ the control characters 0 to 31.
+                string value = Regex.Replace(lines[i + 1].TrimEnd('\r'), "\\^([ @-_])",
+                    m => m.Groups[1].Value == " " ? "^" : ((char)(m.Groups[1].Value[0] - 64)).ToString());
                 // Text values keep their spaces.
                 yield return new Group(code, code == 1 || code == 3 ? value : value.Trim());
                 if (code == 0 && value.Trim() == "EOF")

@@ -6,6 +6,7 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 using WW.Cad.Model;
 using WW.Cad.Model.Entities;
 using WW.Cad.Model.Tables;
@@ -65,7 +66,9 @@ namespace WW.Cad.IO
             }
         }
 
-        private void Line(int code, string value) => _w.Write(code.ToString(CultureInfo.InvariantCulture).PadLeft(3) + "\r\n" + value + "\r\n");
+        /// <summary>A control character in a value is written in caret notation (^J for a line feed), a caret as "^ ".</summary>
+        private void Line(int code, string value) => _w.Write(code.ToString(CultureInfo.InvariantCulture).PadLeft(3) + "\r\n"
+            + Regex.Replace(value, @"[\^\x00-\x1F]", m => m.Value == "^" ? "^ " : "^" + (char)(m.Value[0] + 64)) + "\r\n");
 
         /// <summary>A handle per object, given on first use so that references may come first.</summary>
         private string H(object o)
