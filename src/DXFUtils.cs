@@ -230,9 +230,9 @@ namespace QUADATO.Harness.Exchange.DXF
 
         internal static Vector3D GetRotation( Matrix4D matrix )
         {
-            // Multiplying by the scale matrix first is meant to leave only rotation terms, so the
-            // angles below are read from unit-length rows.
-            Matrix4D newM = Matrix4D.Multiply( MatrixFromScale( GetScale( matrix ) ), matrix );
+            // Multiplying by the inverse of the scale matrix first leaves only rotation terms, so
+            // the angles below are read from unit-length rows.
+            Matrix4D newM = Matrix4D.Multiply( MatrixFromScale( GetScale( matrix ) ).GetInverse(), matrix );
 
             // The M02 term is clamped to [-1, 1] so float drift after removing scale cannot push
             // Asin outside its domain and return NaN.
@@ -560,13 +560,13 @@ namespace QUADATO.Harness.Exchange.DXF
 
             // With no pattern lines the result stays undefined.
             FPattern sum = FPattern.undefined;
-            var steps = new[] { FPattern.forwardDiagonal, FPattern.horizontal, FPattern.backDiagonal, FPattern.vertical };
+            var steps = new[] { FPattern.horizontal, FPattern.backDiagonal, FPattern.vertical, FPattern.forwardDiagonal };
             int step;
 
             foreach ( var line in h.Pattern.Lines )
             {
                 // Each line angle is rounded to the nearest eighth turn and folded into four
-                // directions. Example: π/2 gives step 2, horizontal in this table.
+                // directions. Example: π/2 gives step 2, vertical in this table.
                 step = (int)Math.Round( 4 * line.Angle / Math.PI ) % 4;
 
                 Logger.WriteVerbose( "Hatch pattern angle: " + line.Angle );

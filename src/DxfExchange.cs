@@ -271,6 +271,7 @@ namespace QUADATO.Harness.Exchange.DXF
                             bitmap = ImageExporter.CreateAutoSizedBitmap(model, Matrix4D.Identity, config, sizePixel);
                             if (bitmap != null)
                             {
+                                using (bitmap)
                                 using (Stream stream = File.Create(destPath))
                                 {
                                     switch (format)
@@ -302,9 +303,9 @@ namespace QUADATO.Harness.Exchange.DXF
                         }
                     } while ((bitmap == null || !success) && i++ < 9);
 
-                    // A bitmap that rendered but failed to encode on the final attempt still
-                    // returns true.
-                    if (bitmap == null)
+                    // A bitmap that rendered but failed to encode on the final attempt returns
+                    // false.
+                    if (bitmap == null || !success)
                     {
                         return false;
                     }
@@ -342,11 +343,10 @@ namespace QUADATO.Harness.Exchange.DXF
                     .SelectMany(ent => ent.Pattern.Lines)
                     .ForEach(line =>
                     {
-                        // Zero-length dashes (dots) become 0.01 long so they stay visible; the
-                        // replacements are appended after the others, which changes the dash
-                        // order.
-                        int count = line.DashLengths.RemoveAll(l => Math.Abs(l) < double.Epsilon);
-                        line.DashLengths.AddRange(Enumerable.Repeat(0.01, count));
+                        // Zero-length dashes (dots) become 0.01 long in place so they stay
+                        // visible and the dash order is kept.
+                        for (int i = 0; i < line.DashLengths.Count; i++)
+                            if (Math.Abs(line.DashLengths[i]) < double.Epsilon) line.DashLengths[i] = 0.01;
                     });
         }
 

@@ -229,7 +229,10 @@ namespace QUADATO.Harness.Exchange.DXF
 
             // After a cancel, nothing more is added or counted for this entity.
             if (Result == ExchangeResult.Cancelled)
+            {
+                Logger.DecreaseIndentationLevel("}", true);
                 return;
+            }
 
             if (rnd != null)
             {

@@ -194,7 +194,7 @@ namespace QUADATO.Harness.Exchange.DXF
             bool result = false;
 
             // match only against graphics with properties having the same VALUE as passed object
-            if (gr != null && gr.Color == entityProps.Color && gr.Pattern == entityProps.Pattern && (
+            if (gr != null && gr.Color == entityProps.Color && gr.Pattern == entityProps.Pattern && gr.MarkerVisible == entityProps.IsMarker && (
                     (!entityProps.IsMarker && gr.Width.EqualsWithEps((float)entityProps.LineWidth)) ||
                     (entityProps.IsMarker && ((double)gr.MarkerSize).EqualsWithEps(entityProps.LineWidth) && gr.MarkerSymbol == entityProps.MSymbol)
                     ) && gr.Fill.Enable == false)

@@ -172,6 +172,7 @@ namespace QUADATO.Harness.Exchange.DXF
                     bm = WW.Cad.IO.ImageExporter.CreateAutoSizedBitmap(_model, WW.Math.Matrix4D.Identity, conf, size);
                     if(bm != null)
                     {
+                        using (bm)
                         using (var stream = System.IO.File.Create(path))
                         {
                             WW.Cad.IO.ImageExporter.EncodeImageToPng(bm, stream);

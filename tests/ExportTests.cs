@@ -84,6 +84,8 @@ namespace Tests
             Assert.Contains("<svg", svg);
             Assert.Contains("#ff0000", svg.ToLowerInvariant());
 
+            // An image that cannot be written is a failed export.
+            Assert.False(Plugin.Get<IExportSymbol>().Export(symbol, Path.Combine(Dir, "missing", "lines.png"), SymbolOutputFormat.Png, false));
             foreach (var (file, magic) in new[] { ("lines.bmp", "BM"), ("lines.png", "\u0089PNG"), ("lines.gif", "GIF8"), ("lines.jpeg", "\u00ff\u00d8"), ("lines.tiff", "II*") })
             {
                 string path = Export(symbol, file);
@@ -122,7 +124,7 @@ namespace Tests
             Assert.Equal(EntityColor.CreateFromRgb(ColorType.ByColor, 0xFFFFFF), line.Color);
             Assert.DoesNotContain(clear, model.Entities);
             Assert.Contains(opaque, model.Entities);
-            Assert.Equal(new[] { 1, -1, 0.01 }, opaque.Pattern.Lines[0].DashLengths);
+            Assert.Equal(new[] { 1, 0.01, -1 }, opaque.Pattern.Lines[0].DashLengths);
         }
 
         [Fact]

@@ -41,6 +41,14 @@ namespace Tests
             Assert.True(words[1].Font.Underlined);
             Assert.Equal("\u00f81 \u00b0 \u00b1 \u00b0", MText("%%C1 %%D %%P \\U+00B0").Single().Text);
             Assert.Equal("a\nb", MTextFormater.GetText("{\\C1;a}\\Pb"));
+            var indented = MText("\\pi5;Indented").Single();
+            Assert.Equal("Indented", indented.Text);
+            Assert.Equal(5, indented.Position.x, 3);
+            var nested = new MTextFormater(Point3D.Zero, "{\\C1;a{\\Lb}c}d", BaseEntity.Aci2FlexColor(3), Font, FlexSpacing.Default,
+                TxtVLocation.Top, TxtHLocation.Left, 0, 1).Texts.ToArray();
+            Assert.Equal(new[] { "a", "b", "c", "d" }, nested.Select(t => t.Key.Text));
+            Assert.Equal(new[] { 1, 1, 1, 3 }.Select(c => BaseEntity.Aci2FlexColor((short)c)), nested.Select(t => t.Value));
+            Assert.Equal(new[] { false, true, false, false }, nested.Select(t => t.Key.Font.Underlined));
         }
 
         [Fact]
@@ -52,6 +60,9 @@ namespace Tests
             Assert.False(texts[0].Font.Underlined);
             Assert.True(texts[1].Font.Underlined);
             Assert.True(texts[1].Position.x > texts[0].Position.x);
+            string[] Words(string text) => new TextFormater(Point3D.Zero, text, BaseEntity.Aci2FlexColor(3), Font, TxtVLocation.Top, TxtHLocation.Left, 0, 1).Texts.Keys.Select(t => t.Text).ToArray();
+            Assert.Equal(new[] { "ab" }, Words("ab%%"));
+            Assert.Equal(new[] { "ab", "cd" }, Words("ab%%Ocd"));
         }
 
         [Fact]
@@ -89,7 +100,8 @@ namespace Tests
             Assert.Equal(FPattern.crossDiagonal, Fill("NOSUCH", HatchPatternType.Predefined));
             Assert.Equal(FPattern.solid, Fill("USER", HatchPatternType.UserDefined));
             Assert.Equal(FPattern.vertical, Fill("HEXPATTERN:Vertical", HatchPatternType.Custom, 0));
-            Assert.Equal(FPattern.backDiagonal, Fill("USER", HatchPatternType.UserDefined, System.Math.PI / 2));
+            Assert.Equal(FPattern.horizontal, Fill("USER", HatchPatternType.UserDefined, 0));
+            Assert.Equal(FPattern.vertical, Fill("USER", HatchPatternType.UserDefined, System.Math.PI / 2));
             Assert.Equal(FPattern.forwardDiagonalHalf, Fill("USER", HatchPatternType.UserDefined, 0, System.Math.PI / 2));
             Assert.Equal(FPattern.backDiagonalHalf, Fill("USER", HatchPatternType.UserDefined, System.Math.PI / 4, 3 * System.Math.PI / 4));
         }

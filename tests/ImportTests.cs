@@ -92,7 +92,10 @@ namespace Tests
             Assert.Equal(new[] { 1f, 0.5f, 1f }, Single<EntNurbsCurve>(c => Near(c.ControlPoints[0], 0, 0.4f)).Weights);
             Assert.Equal(new[] { 1f, 1f, 1f, 1f }, Single<EntNurbsCurve>(c => Near(c.ControlPoints[0], 0, 0.45f)).Weights);
             Assert.Equal(4, Single<EntPolyLine>(p => Near(p.Points[0], 0, 0.5f)).Points.Count);
-            Assert.Equal(5, Single<EntPolyLine>(p => Near(p.Points[0], 0, 0.8f)).Points.Count);
+            var face = Single<EntPolyLine>(p => Near(p.Points[0], 0, 0.8f));
+            Assert.Equal(5, face.Points.Count);
+            // The 3DFACE after the POINT has the marker's colour and width but stays out of its group.
+            Assert.False(((IImportedVectorGraphicsRenderable)GroupOf(face)).MarkerVisible);
 
             // TEXT: %%U underlines, %%D is the degree sign, rotated a quarter turn; Middle centres on point 2.
             var ab = Single<EntText>(t => t.Text == "AB\u00b0");

@@ -188,9 +188,8 @@ namespace QUADATO.Harness.Exchange.DXF.TextFormaters
                 // UnicodeEncoding reads little-endian pairs.
                 arr[1] = ByteFromString(srcText.Substring(add, 2), hex);
                 arr[0] = ByteFromString(srcText.Substring(add + 2, 2), hex);
-                // Seven characters are removed, which covers "\U+" plus four hex digits; an escape
-                // without '+' still loses seven characters.
-                srcText = srcText.Remove(idx - 2, 7)
+                // "\U+" plus four hex digits removes seven characters, an escape without '+' six.
+                srcText = srcText.Remove(idx - 2, hex ? 7 : 6)
                     .Insert(idx - 2, unicode.GetString(arr));
             }
 

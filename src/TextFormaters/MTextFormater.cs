@@ -31,11 +31,11 @@ namespace QUADATO.Harness.Exchange.DXF.TextFormaters
             int iContinue;
 
             srcText = TranslateUnicodeChars(srcText);
-            // ^J, \P and \p all become line breaks before parsing, so later code only has to look
-            // for NewLine.
+            // ^J, \P and \p, except the \pi indent, all become line breaks before parsing, so
+            // later code only has to look for NewLine.
             srcText = srcText.Replace("^J", Environment.NewLine);
             srcText = srcText.Replace("\\P", Environment.NewLine);
-            srcText = srcText.Replace("\\p", Environment.NewLine);
+            srcText = System.Text.RegularExpressions.Regex.Replace(srcText, @"\\p(?!i)", Environment.NewLine);
 
             List<WordData> texts = new List<WordData>();
             // If the consumed part held a line break, one line break is put back in front of the
@@ -96,9 +96,8 @@ namespace QUADATO.Harness.Exchange.DXF.TextFormaters
                 {
                     iNextBrace = iNextBrace_;
                     iNextBrace++;
-                    // Braces are matched by first unescaped '}', not by nesting depth, so nested
-                    // groups end at the inner closing brace; a missing brace makes Substring
-                    // throw.
+                    // Braces are matched by nesting depth, so a nested group stays inside its
+                    // outer group; a missing brace makes Substring throw.
                     int iBracketClose = IndexOfNonEscaped(srcText, '}', iNextBrace);
                     iContinue = iBracketClose + 1;
                     string localText = srcText.Substring(iNextBrace, iBracketClose - iNextBrace);
@@ -114,18 +113,17 @@ namespace QUADATO.Harness.Exchange.DXF.TextFormaters
                     switch (srcText[iBackSlash])
                     {
                         case 'C':
-                            // Codes ending in ';' search from the start of the text, which assumes
-                            // no earlier ';' comes before the code.
-                            iContinue = srcText.IndexOf(';') + 1;
+                            // Codes ending in ';' search from the code itself.
+                            iContinue = srcText.IndexOf(';', iBackSlash) + 1;
                             color = BaseEntity.Aci2FlexColor(short.Parse(GetSubString(srcText, iBackSlash, iContinue)));
                             break;
                         case 'c':
-                            iContinue = srcText.IndexOf(';') + 1;
+                            iContinue = srcText.IndexOf(';', iBackSlash) + 1;
                             color = BaseEntity.AcadRGB2FlexColor(int.Parse(GetSubString(srcText, iBackSlash, iContinue)));
                             break;
                         case 'F':
                         case 'f':
-                            iContinue = srcText.IndexOf(';') + 1;
+                            iContinue = srcText.IndexOf(';', iBackSlash) + 1;
                             string[] def;
                             string sd = GetSubString(srcText, iBackSlash, iContinue);
                             def = sd.Split('|');
@@ -176,7 +174,7 @@ namespace QUADATO.Harness.Exchange.DXF.TextFormaters
                             iContinue = iBackSlash + 1;
                             break;
                         case 'W':
-                            iContinue = srcText.IndexOf(';') + 1;
+                            iContinue = srcText.IndexOf(';', iBackSlash) + 1;
                             // A width value that does not parse leaves the previous width factor
                             // in place.
                             if (!TryParseFloat(GetSubString(srcText, iBackSlash, iContinue), out float parsedVal))
@@ -186,7 +184,7 @@ namespace QUADATO.Harness.Exchange.DXF.TextFormaters
                             font.WidthFactor=(parsedVal);
                             break;
                         case 'A':
-                            iContinue = srcText.IndexOf(';') + 1;
+                            iContinue = srcText.IndexOf(';', iBackSlash) + 1;
                             // Alignment, overline and the Q/T codes are consumed but have no
                             // effect on the output.
                             break;
@@ -259,19 +257,30 @@ namespace QUADATO.Harness.Exchange.DXF.TextFormaters
 
         /// <summary>
         /// A character counts as escaped only when it is directly preceded by a backslash, so a
-        /// double backslash before it still hides it.
+        /// double backslash before it still hides it. A '}' that closes a group opened after
+        /// startIndex is passed over.
         /// </summary>
         private static int IndexOfNonEscaped(string srcText, char ch, int startIndex = 0)
         {
             int length = srcText.Length;
             char[] chars = srcText.ToCharArray();
             char prev = '\0';
+            int depth = 0;
             for (int i = startIndex; i < length; i++)
             {
                 char curr = chars[i];
                 if ((curr == ch) && (prev != '\\'))
                 {
-                    return i;
+                    if (depth == 0)
+                    {
+                        return i;
+                    }
+
+                    depth--;
+                }
+                else if ((curr == '{') && (ch == '}') && (prev != '\\'))
+                {
+                    depth++;
                 }
 
                 prev = curr;

@@ -6,7 +6,7 @@ namespace QUADATO.Harness.Exchange.DXF.TextFormaters
 {
     /// <summary>
     /// Single-line text: the only inline code handled is %%U, which toggles underline for the rest
-    /// of the string.
+    /// of the string; other codes are dropped.
     /// </summary>
     internal class TextFormater : FormaterBase
     {
@@ -40,14 +40,23 @@ namespace QUADATO.Harness.Exchange.DXF.TextFormaters
                 srcText = srcText.Substring(idx);
             }
 
-            // Needs at least three characters from the "%%"; a trailing "%%" makes the index
-            // throw.
+            // A trailing "%%" has no code letter and adds nothing.
+            if (srcText.Length < 3)
+            {
+                return txts;
+            }
+
             char ch = srcText[2];
             if ((ch == 'U') || (ch == 'u'))
             {
                 FlexFont newFont = new FlexFont(font.GetFont());
                 newFont.Underlined = !newFont.Underlined;
                 txts.AddRange(TransferToTexts(srcText.Substring(3), color, newFont, scaleFactor, ref xyOffset, false));
+            }
+            else
+            {
+                // Any other code is passed over and the text after it is kept.
+                txts.AddRange(TransferToTexts(srcText.Substring(3), color, font, scaleFactor, ref xyOffset, false));
             }
 
             return txts;

@@ -211,8 +211,8 @@ namespace QUADATO.Harness.Graphics.DXF
         private static DxfPattern Pattern(FPattern fp)
         {
             int[] angles = fp == FPattern.vertical ? new[] { 90 }
-                : fp == FPattern.forwardDiagonal || fp == FPattern.forwardDiagonalHalf ? new[] { 45 }
-                : fp == FPattern.backDiagonal || fp == FPattern.backDiagonalHalf ? new[] { 135 }
+                : fp == FPattern.forwardDiagonal || fp == FPattern.forwardDiagonalHalf ? new[] { 135 }
+                : fp == FPattern.backDiagonal || fp == FPattern.backDiagonalHalf ? new[] { 45 }
                 : fp == FPattern.crossDiagonal ? new[] { 45, 135 }
                 : fp == FPattern.quarter ? new[] { 0, 90 } : new[] { 0 };
             var pattern = new DxfPattern();
