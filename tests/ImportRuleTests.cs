@@ -41,9 +41,9 @@ namespace Tests
             Assert.True(words[1].Font.Underlined);
             Assert.Equal("\u00f81 \u00b0 \u00b1 \u00b0", MText("%%C1 %%D %%P \\U+00B0").Single().Text);
             Assert.Equal("a\nb", MTextFormater.GetText("{\\C1;a}\\Pb"));
-            var indented = MText("\\pi5;Indented").Single();
+            var indented = MText("\\pi2.5;Indented").Single();
             Assert.Equal("Indented", indented.Text);
-            Assert.Equal(5, indented.Position.x, 3);
+            Assert.Equal(2.5, indented.Position.x, 3);
             var nested = new MTextFormater(Point3D.Zero, "{\\C1;a{\\Lb}c}d", BaseEntity.Aci2FlexColor(3), Font, FlexSpacing.Default,
                 TxtVLocation.Top, TxtHLocation.Left, 0, 1).Texts.ToArray();
             Assert.Equal(new[] { "a", "b", "c", "d" }, nested.Select(t => t.Key.Text));

@@ -48,9 +48,8 @@ namespace QUADATO.Harness.Exchange.DXF.TextFormaters
                     if (iend > 0)
                     {
                         string inl = srcText.Substring("\\pi".Length, iend - "\\pi".Length);
-                        // Dots are turned into commas before parsing with the current culture, so
-                        // the indent is read only where the comma is the decimal separator.
-                        if (float.TryParse(inl.Replace('.', ','), out float inm))
+                        // The indent is read with a dot as the decimal separator, in any culture.
+                        if (TryParseFloat(inl, out float inm))
                         {
                             xyOffset.X += inm * scaleFactor;
                         }
