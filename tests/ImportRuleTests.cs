@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using QUADATO.Harness.Exchange.DXF;
@@ -17,15 +18,19 @@ namespace Tests
     {
         private static readonly FlexFont Font = new FlexFont("DejaVu Sans", 10, false, false, false);
 
-        private static EntText[] MText(string text) =>
+        private static KeyValuePair<EntText, FlexColor>[] MTextPieces(string text) =>
             new MTextFormater(Point3D.Zero, text, BaseEntity.Aci2FlexColor(3), Font, FlexSpacing.Default, TxtVLocation.Top, TxtHLocation.Left, 0, 1)
-                .Texts.Keys.ToArray();
+                .Texts.ToArray();
+
+        private static EntText[] MText(string text) => MTextPieces(text).Select(p => p.Key).ToArray();
+
+        private static EntText[] Text(string text) =>
+            new TextFormater(Point3D.Zero, text, BaseEntity.Aci2FlexColor(3), Font, TxtVLocation.Top, TxtHLocation.Left, 0, 1).Texts.Keys.ToArray();
 
         [Fact]
         public void Mtext_codes_set_colour_font_height_width_and_underline_within_their_group()
         {
-            var texts = new MTextFormater(Point3D.Zero, "{\\C1;red}\\Pnext", BaseEntity.Aci2FlexColor(3), Font, FlexSpacing.Default,
-                TxtVLocation.Top, TxtHLocation.Left, 0, 1).Texts.ToArray();
+            var texts = MTextPieces("{\\C1;red}\\Pnext");
             Assert.Equal(BaseEntity.Aci2FlexColor(1), texts[0].Value);
             Assert.Equal(BaseEntity.Aci2FlexColor(3), texts[1].Value);
             Assert.True(texts[1].Key.Position.y < texts[0].Key.Position.y);
@@ -44,8 +49,7 @@ namespace Tests
             var indented = MText("\\pi2.5;Indented").Single();
             Assert.Equal("Indented", indented.Text);
             Assert.Equal(2.5, indented.Position.x, 3);
-            var nested = new MTextFormater(Point3D.Zero, "{\\C1;a{\\Lb}c}d", BaseEntity.Aci2FlexColor(3), Font, FlexSpacing.Default,
-                TxtVLocation.Top, TxtHLocation.Left, 0, 1).Texts.ToArray();
+            var nested = MTextPieces("{\\C1;a{\\Lb}c}d");
             Assert.Equal(new[] { "a", "b", "c", "d" }, nested.Select(t => t.Key.Text));
             Assert.Equal(new[] { 1, 1, 1, 3 }.Select(c => BaseEntity.Aci2FlexColor((short)c)), nested.Select(t => t.Value));
             Assert.Equal(new[] { false, true, false, false }, nested.Select(t => t.Key.Font.Underlined));
@@ -54,15 +58,14 @@ namespace Tests
         [Fact]
         public void Text_percent_codes_take_either_case_and_percent_u_toggles_underline_for_the_rest()
         {
-            Assert.Equal("Plan \u00f820 room", new TextFormater(Point3D.Zero, "Plan %%c20 room", BaseEntity.Aci2FlexColor(3), Font, TxtVLocation.Top, TxtHLocation.Left, 0, 1).Texts.Keys.Single().Text);
-            var texts = new TextFormater(Point3D.Zero, "ab%%Ucd", BaseEntity.Aci2FlexColor(3), Font, TxtVLocation.Top, TxtHLocation.Left, 0, 1).Texts.Keys.ToArray();
+            Assert.Equal("Plan \u00f820 room", Text("Plan %%c20 room").Single().Text);
+            var texts = Text("ab%%Ucd");
             Assert.Equal(new[] { "ab", "cd" }, texts.Select(t => t.Text));
             Assert.False(texts[0].Font.Underlined);
             Assert.True(texts[1].Font.Underlined);
             Assert.True(texts[1].Position.x > texts[0].Position.x);
-            string[] Words(string text) => new TextFormater(Point3D.Zero, text, BaseEntity.Aci2FlexColor(3), Font, TxtVLocation.Top, TxtHLocation.Left, 0, 1).Texts.Keys.Select(t => t.Text).ToArray();
-            Assert.Equal(new[] { "ab" }, Words("ab%%"));
-            Assert.Equal(new[] { "ab", "cd" }, Words("ab%%Ocd"));
+            Assert.Equal(new[] { "ab" }, Text("ab%%").Select(t => t.Text));
+            Assert.Equal(new[] { "ab", "cd" }, Text("ab%%Ocd").Select(t => t.Text));
         }
 
         [Fact]
