@@ -93,9 +93,6 @@ namespace QUADATO.Harness.Exchange.DXF
         }
         private IImportedVectorSubSymbol GetSubRnd_Text(BaseEntity obj, EntityProps entityProps)
         {
-            // downcast the object
-            EntText obj_casted = (EntText)obj;
-
             // A last group of another kind casts to null and fails the match, so a new group is
             // created.
             if (MatchSubRnd_Text(_lastRnd as IImportedVectorTextRenderable, obj, entityProps))
@@ -105,9 +102,6 @@ namespace QUADATO.Harness.Exchange.DXF
         }
         private IImportedVectorSubSymbol GetSubRnd_Hatch(BaseEntity obj, EntityProps entityProps)
         {
-            // downcast the object
-            EntFill obj_casted = (EntFill)obj;
-
             if (MatchSubRnd_Hatch(_lastRnd as IImportedVectorGraphicsRenderable, obj, entityProps))
                 return _lastRnd;
 
@@ -115,10 +109,6 @@ namespace QUADATO.Harness.Exchange.DXF
         }
         private IImportedVectorSubSymbol GetSubRnd_Dimension(BaseEntity obj, EntityProps entityProps)
         {
-            // downcast the object
-            EntDimBase obj_casted = (EntDimBase)obj;
-            var rotation = obj_casted.ComputeTextRotation();
-
             if (MatchSubRnd_Dimension(_lastRnd as IImportedVectorDimensionRenderable, obj, entityProps))
                 return _lastRnd;
 
