@@ -143,7 +143,7 @@ namespace QUADATO.Harness.Exchange.DXF
             }
         }
 
-        private void br_Updated(object sender, EventArgs e)
+        private void Root_Updated(object sender, EventArgs e)
         {
             // The float casts avoid integer division; with _progMax still zero the result is NaN
             // or infinity. Each attached root that has been drawn counts one step.
@@ -173,31 +173,30 @@ namespace QUADATO.Harness.Exchange.DXF
 
             GraphicsConfig config = new GraphicsConfig(false, ArgbColors.White) {TryDrawingTextAsText = true};
 
-            int pageWidthMilimetres;
-            int pageHeightMilimetres;
+            int pageWidthHundredthsOfInch;
+            int pageHeightHundredthsOfInch;
             PaperSize paperSize;
             Bounds3D bounds = GetBounds(model);
-            // Despite their names these values are hundredths of an inch, the unit PaperSize uses;
-            // 254 drawing units come to 1000.
-            pageWidthMilimetres = ConvertToHundredthsOfInch(bounds.Delta.X);
-            pageHeightMilimetres = ConvertToHundredthsOfInch(bounds.Delta.Y);
+            // Hundredths of an inch are the unit PaperSize uses; 254 drawing units come to 1000.
+            pageWidthHundredthsOfInch = ConvertToHundredthsOfInch(bounds.Delta.X);
+            pageHeightHundredthsOfInch = ConvertToHundredthsOfInch(bounds.Delta.Y);
             if (format == SymbolOutputFormat.Pdf)
             {
                 // PDF pages get one extra inch in each direction before the size limit is applied.
-                pageWidthMilimetres += 100;
-                pageHeightMilimetres += 100;
+                pageWidthHundredthsOfInch += 100;
+                pageHeightHundredthsOfInch += 100;
 
-                Size pageSize = LimitPdfSize(pageWidthMilimetres, pageHeightMilimetres);
+                Size pageSize = LimitPdfSize(pageWidthHundredthsOfInch, pageHeightHundredthsOfInch);
                 paperSize = new PaperSize(PaperKind.Custom.ToString(), pageSize.Width, pageSize.Height);
             }
             else
             {
-                paperSize = new PaperSize(PaperKind.Custom.ToString(), pageWidthMilimetres, pageHeightMilimetres);
+                paperSize = new PaperSize(PaperKind.Custom.ToString(), pageWidthHundredthsOfInch, pageHeightHundredthsOfInch);
             }
 
             Matrix4D viewTransform =
-                GetTransformto2D(bounds, paperSize.Width, paperSize.Height);
-            double dotsPerInch = DxfUtils.DotsPerInch/DxfUtils.MilimetresPerInch;
+                GetTransformTo2D(bounds, paperSize.Width, paperSize.Height);
+            double dotsPerMillimetre = DxfUtils.DotsPerInch/DxfUtils.MilimetresPerInch;
 
             switch (format)
             {
@@ -243,7 +242,7 @@ namespace QUADATO.Harness.Exchange.DXF
                         double y = bounds.Corner1.Y;
                         bounds.Corner1 = new Point3D(bounds.Corner1.X, bounds.Corner2.Y, 0);
                         bounds.Corner2 = new Point3D(bounds.Corner2.X, y, 0);
-                        Matrix4D svgViewTransform = GetTransformto2D(bounds, paperSize.Width, paperSize.Height, 256);
+                        Matrix4D svgViewTransform = GetTransformTo2D(bounds, paperSize.Width, paperSize.Height, 256);
                         exporter.Draw(model, config, svgViewTransform);
                     }
                     return true;
@@ -254,13 +253,13 @@ namespace QUADATO.Harness.Exchange.DXF
                 case SymbolOutputFormat.Png:
                     // Pixel size comes from the drawing extent times
                     // DotsPerInch/MilimetresPerInch, clamped to at least 1 pixel.
-                    Size sizePixel = new Size((int) (dotsPerInch*bounds.Delta.X), (int) (dotsPerInch*bounds.Delta.Y));
+                    Size sizePixel = new Size((int) (dotsPerMillimetre*bounds.Delta.X), (int) (dotsPerMillimetre*bounds.Delta.Y));
                     if (sizePixel.Height < 1) sizePixel.Height = 1;
                     if (sizePixel.Width < 1) sizePixel.Width = 1;
                     ColorPostprocessing(model);
                     // If rendering throws, each retry shrinks both sides by a tenth of the smaller
                     // side; there are at most 9 attempts. For 500x300 the step is 30 pixels.
-                    int mul = Math.Min(sizePixel.Width, sizePixel.Height)/10;
+                    int step = Math.Min(sizePixel.Width, sizePixel.Height)/10;
                     int i = 1;
                     Bitmap bitmap = null;
                     bool success = false;
@@ -299,7 +298,7 @@ namespace QUADATO.Harness.Exchange.DXF
                         }
                         catch (Exception)
                         {
-                            sizePixel = new Size(sizePixel.Width - mul, sizePixel.Height - mul);
+                            sizePixel = new Size(sizePixel.Width - step, sizePixel.Height - step);
                         }
                     } while ((bitmap == null || !success) && i++ < 9);
 
@@ -370,7 +369,7 @@ namespace QUADATO.Harness.Exchange.DXF
             return boundsCalculator.Bounds;
         }
 
-        private Matrix4D GetTransformto2D(Bounds3D bounds, double pageWidth, double pageHeight, double fac = 72)
+        private Matrix4D GetTransformTo2D(Bounds3D bounds, double pageWidth, double pageHeight, double fac = 72)
         {
             // Half an inch of margin in page units; with the default 72 that is 36 points on each
             // side.
@@ -401,34 +400,34 @@ namespace QUADATO.Harness.Exchange.DXF
             return (int) op2;
         }
 
-        private static int ConvertInchesToPicas(int Inches)
+        private static int ConvertInchesToPoints(int inches)
         {
-            return Inches*72;
+            return inches*72;
         }
 
-        private static Size LimitPdfSize(int Width, int height)
+        private static Size LimitPdfSize(int width, int height)
         {
-            if (Width > PDF14_MAX_SIZE || height > PDF14_MAX_SIZE)
+            if (width > PDF14_MAX_SIZE || height > PDF14_MAX_SIZE)
             {
                 // The larger ratio scales both sides, keeping the aspect ratio and fitting the
                 // longer side to 20000; 40000x10000 becomes 20000x5000.
-                double ratioWidth = Width/20000.0;
-                double ratioHeight = height/20000.0;
+                double ratioWidth = width/(double) PDF14_MAX_SIZE;
+                double ratioHeight = height/(double) PDF14_MAX_SIZE;
 
                 return ratioWidth >= ratioHeight
-                    ? new Size((int) (Width/ratioWidth), (int) (height/ratioWidth))
-                    : new Size((int) (Width/ratioHeight), (int) (height/ratioHeight));
+                    ? new Size((int) (width/ratioWidth), (int) (height/ratioWidth))
+                    : new Size((int) (width/ratioHeight), (int) (height/ratioHeight));
             }
 
-            return new Size(Width, height);
+            return new Size(width, height);
         }
 
         private static Tuple<double, double> LimitPdfSize(double width, double height)
         {
-            if (width > 20000 || height > 20000)
+            if (width > PDF14_MAX_SIZE || height > PDF14_MAX_SIZE)
             {
-                double ratioWidth = width/20000.0;
-                double ratioHeight = height/20000.0;
+                double ratioWidth = width/PDF14_MAX_SIZE;
+                double ratioHeight = height/PDF14_MAX_SIZE;
 
                 return ratioWidth >= ratioHeight
                     ? new Tuple<double, double>(width/ratioWidth, height/ratioWidth)
@@ -440,15 +439,15 @@ namespace QUADATO.Harness.Exchange.DXF
 
         private void AttachProgress(IRenderable root)
         {
-            root.Updated += br_Updated;
+            root.Updated += Root_Updated;
             root._needUpdate = RenderableUpdateType.All;
-            // Each attached root adds one to the total that br_Updated divides by.
+            // Each attached root adds one to the total that Root_Updated divides by.
             _progMax += 1;
         }
 
         private void DetachProgress(IRenderable root)
         {
-            root.Updated -= br_Updated;
+            root.Updated -= Root_Updated;
         }
     }
 }
