@@ -267,11 +267,11 @@ namespace QUADATO.Harness.Exchange.DXF
 
         internal static Vector3D GetScale( Matrix4D m )
         {
-            var a = new Vector3D( m.M00, m.M01, m.M02 );
-            var c = new Vector3D( m.M10, m.M11, m.M12 );
+            var x = new Vector3D( m.M00, m.M01, m.M02 );
+            var y = new Vector3D( m.M10, m.M11, m.M12 );
             var z = new Vector3D( m.M20, m.M21, m.M22 );
 
-            return new Vector3D( a.GetLength(), c.GetLength(), z.GetLength() );
+            return new Vector3D( x.GetLength(), y.GetLength(), z.GetLength() );
         }
 
         internal static double TransformArcAngle( double ang, Matrix4D m )

@@ -179,7 +179,7 @@ namespace QUADATO.Harness.Exchange.DXF
                     break;
 
                 case "ELLIPSE":
-                    rnd = TransformElipse((DxfEllipse)pEntity, preTransform);
+                    rnd = TransformEllipse((DxfEllipse)pEntity, preTransform);
                     break;
 
                 case "HATCH":
@@ -203,7 +203,7 @@ namespace QUADATO.Harness.Exchange.DXF
                     break;
 
                 case "POLYLINE":
-                    rnd = TransformPolyLine((DxfEntity)pEntity, preTransform);
+                    rnd = TransformPolyLine(pEntity, preTransform);
                     break;
 
                 case "SPLINE":
@@ -223,7 +223,7 @@ namespace QUADATO.Harness.Exchange.DXF
                     break;
 
                 default:
-                    WriteNotImplemented((DxfEntity)pEntity);
+                    WriteNotImplemented(pEntity);
                     break;
             }
 
@@ -236,7 +236,7 @@ namespace QUADATO.Harness.Exchange.DXF
 
             if (rnd != null)
             {
-                rnd.Visible = DxfUtils.GetVisibility((DxfEntity)pEntity, CurrentDxfBlock);
+                rnd.Visible = DxfUtils.GetVisibility(pEntity, CurrentDxfBlock);
 
                 // The unit scale is factored back out, so the scale passed on reflects only the
                 // block and entity transforms. That value is then multiplied by 0.001.
@@ -421,7 +421,7 @@ namespace QUADATO.Harness.Exchange.DXF
             return null;
         }
 
-        private BaseEntity TransformElipse(DxfEllipse dxfEntity, Matrix4D trans)
+        private BaseEntity TransformEllipse(DxfEllipse dxfEntity, Matrix4D trans)
         {
             ElArcVals vals = DxfUtils.GetElArcVals(dxfEntity.Center, dxfEntity.MajorAxisEndPoint, dxfEntity.MinorToMajorRatio,
                       dxfEntity.StartParameter, dxfEntity.EndParameter, dxfEntity.ZAxis, trans);
