@@ -12,18 +12,18 @@ namespace QUADATO.Harness.Exchange.DXF
     /// </summary>
     class VectorSymbolFactory3D : VectorSymbolFactory
     {
-        private readonly IRenderableParams _p;
+        private readonly IRenderableParams _renderParams;
 
 
-        public VectorSymbolFactory3D(IRenderableParams p)
+        public VectorSymbolFactory3D(IRenderableParams renderParams)
         {
-            _p = p;
+            _renderParams = renderParams;
         }
 
         internal override IImportedVectorTextRenderable GetTextRenderable(Point3 point3, FlexFont flexFont,
             FlexColor flexColor)
         {
-            return new R3DImportedVectorSubSymbolText(point3, flexFont, flexColor, _p);
+            return new R3DImportedVectorSubSymbolText(point3, flexFont, flexColor, _renderParams);
         }
 
         internal override IImportedVectorGraphicsRenderable GetGraphicRenderable(Point3 point3, float lineWidth, LPattern lPattern, FlexColor flexColor, FlexFill flexFill = new FlexFill())
@@ -31,18 +31,18 @@ namespace QUADATO.Harness.Exchange.DXF
             // A fill whose Enable flag is off becomes null, so the 3D graphics element receives no
             // fill at all rather than a disabled one.
             System.Nullable<FlexFill> nullFFill = flexFill.Enable ? flexFill : (System.Nullable<FlexFill>)null;
-            return new R3DImportedVectorSubSymbolGraphics(point3, lineWidth, lPattern, flexColor, nullFFill,  _p);
+            return new R3DImportedVectorSubSymbolGraphics(point3, lineWidth, lPattern, flexColor, nullFFill,  _renderParams);
         }
 
         internal override IImportedVectorDimensionRenderable GetDimensionRenderable(Point3 point3, FlexFont flexFont,
             float textRotation)
         {
-            return new R3DImportedVectorSubSymbolDim(point3, flexFont, textRotation, _p);
+            return new R3DImportedVectorSubSymbolDim(point3, flexFont, textRotation, _renderParams);
         }
 
         internal override IImportedVectorSymbol GetRootRenderable()
         {
-            return new R3DImportedVectorSymbol(_p);
+            return new R3DImportedVectorSymbol(_renderParams);
         }
     }
 }
