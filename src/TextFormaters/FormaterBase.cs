@@ -18,7 +18,7 @@ namespace QUADATO.Harness.Exchange.DXF.TextFormaters
     /// </summary>
     internal abstract class FormaterBase
     {
-        private Dictionary<EntText, FlexColor> _tcl;
+        private Dictionary<EntText, FlexColor> _texts;
 
         protected string _text;
         protected Point3D _xy;
@@ -54,7 +54,7 @@ namespace QUADATO.Harness.Exchange.DXF.TextFormaters
         /// Built lazily on first access and cached, so changes made to the fields afterwards are
         /// not reflected.
         /// </summary>
-        public Dictionary<EntText, FlexColor> Texts => _tcl ?? (_tcl = TransferToText(_text, _defColor, _defFont, _scaleFac, _vLocation, _hLocation));
+        public Dictionary<EntText, FlexColor> Texts => _texts ?? (_texts = TransferToText(_text, _defColor, _defFont, _scaleFac, _vLocation, _hLocation));
 
         private Dictionary<EntText, FlexColor> TransferToText(string srcText, FlexColor color, FlexFont font,
             double scaleFactor, TxtVLocation valign, TxtHLocation halign)
@@ -79,17 +79,17 @@ namespace QUADATO.Harness.Exchange.DXF.TextFormaters
             Logger.WriteVerbose("MText size W: {0:0.00}mm H: {1:0.00}mm".FormatMe(w * 1000, h * 1000));
             // Vertical base offset: Top shifts by the full height, Center by half, anything else
             // keeps the bottom at zero. For a 10 mm block, Center gives 5 mm.
-            Point3D bo = Point3D.Zero;
+            Point3D baseOffset = Point3D.Zero;
             switch (valign)
             {
                 case TxtVLocation.Top:
-                    bo.Y = h;
+                    baseOffset.Y = h;
                     break;
                 case TxtVLocation.Center:
-                    bo.Y = 0.5 * h;
+                    baseOffset.Y = 0.5 * h;
                     break;
                 default:
-                    bo.Y = 0;
+                    baseOffset.Y = 0;
                     break;
             }
 
@@ -108,11 +108,10 @@ namespace QUADATO.Harness.Exchange.DXF.TextFormaters
             Dictionary<EntText, FlexColor> textList = new Dictionary<EntText, FlexColor>();
             // The rotation is applied after alignment, so alignment happens in the text's own
             // frame before turning it by _dir about Z.
-            QUADATO.Harness.MathLib.Matrix4 m = QUADATO.Harness.MathLib.Matrix4.FromRotation(QUADATO.Harness.MathLib.Vector3.UnitZ * (float) _dir);
-            WW.Math.Matrix4D mm = DxfUtils.ToMatrix4D(m);
+            WW.Math.Matrix4D rotation = DxfUtils.ToMatrix4D(QUADATO.Harness.MathLib.Matrix4.FromRotation(QUADATO.Harness.MathLib.Vector3.UnitZ * (float) _dir));
             foreach (LineData line in lines)
             {
-                Point3D offset = DxfUtils.Point3DAdd(bo,line.Offset);
+                Point3D offset = DxfUtils.Point3DAdd(baseOffset,line.Offset);
                 foreach (WordData wd in line)
                 {
                     QUADATO.Harness.MathLib.Vector3 size = GraphUtil.GetTextSize(wd.Text,
@@ -122,7 +121,7 @@ namespace QUADATO.Harness.Exchange.DXF.TextFormaters
                     // Y; keeping both would apply it twice.
                     xy.Y = 0;
                     xy = DxfUtils.Point3DAdd(xy, offset);
-                    xy = mm.Transform(xy);
+                    xy = rotation.Transform(xy);
                     xy = DxfUtils.Point3DAdd(xy, _xy);
 
                     // Width factor is applied after measuring, since the measured size uses the

@@ -26,8 +26,8 @@ namespace QUADATO.Harness.Exchange.DXF.TextFormaters
         protected override List<WordData> TransferToTexts(string srcText, FlexColor color, FlexFont font,
             double scaleFactor, ref Point3D xyOffset, bool lineBreak)
         {
-            int iBackSlash;
-            int iNextBrace;
+            int iCode;
+            int iGroupStart;
             int iContinue;
 
             srcText = TranslateUnicodeChars(srcText);
@@ -47,11 +47,11 @@ namespace QUADATO.Harness.Exchange.DXF.TextFormaters
                     int iend = srcText.IndexOf(';');
                     if (iend > 0)
                     {
-                        string inl = srcText.Substring("\\pi".Length, iend - "\\pi".Length);
+                        string indentText = srcText.Substring("\\pi".Length, iend - "\\pi".Length);
                         // The indent is read with a dot as the decimal separator, in any culture.
-                        if (TryParseFloat(inl, out float inm))
+                        if (TryParseFloat(indentText, out float indent))
                         {
-                            xyOffset.X += inm * scaleFactor;
+                            xyOffset.X += indent * scaleFactor;
                         }
 
                         // When the ';' is the last character the text is left unchanged.
@@ -62,44 +62,43 @@ namespace QUADATO.Harness.Exchange.DXF.TextFormaters
                     }
                 }
 
-                int iNextBrace_ = IndexOfNonEscaped(srcText, '{');
-                int iBackSlash_ = srcText.IndexOf('\\');
-                if (iNextBrace_ < 0)
+                int iNextBrace = IndexOfNonEscaped(srcText, '{');
+                int iBackSlash = srcText.IndexOf('\\');
+                if (iNextBrace < 0)
                 {
-                    iNextBrace_ = int.MaxValue;
+                    iNextBrace = int.MaxValue;
                 }
 
-                if (iBackSlash_ < 0)
+                if (iBackSlash < 0)
                 {
-                    iBackSlash_ = int.MaxValue;
+                    iBackSlash = int.MaxValue;
                 }
 
                 // With no brace or backslash left, the rest is plain text and ends the loop.
-                if ((Math.Min(iNextBrace_, iBackSlash_) == int.MaxValue) && (srcText.Length > 0))
+                if ((Math.Min(iNextBrace, iBackSlash) == int.MaxValue) && (srcText.Length > 0))
                 {
                     AddText(texts, srcText, ref xyOffset, font, color, _spacing, lineBreak);
                     break;
                 }
 
                 // Plain text before the next brace or backslash becomes a piece of its own.
-                int iText = Math.Min(iNextBrace_, iBackSlash_);
+                int iText = Math.Min(iNextBrace, iBackSlash);
                 if (iText > 0)
                 {
                     AddText(texts, srcText.Substring(0, iText), ref xyOffset, font, color, _spacing, false);
                     srcText = srcText.Substring(iText);
-                    iNextBrace_ -= iText;
-                    iBackSlash_ -= iText;
+                    iNextBrace -= iText;
+                    iBackSlash -= iText;
                 }
 
-                if (iNextBrace_ < iBackSlash_)
+                if (iNextBrace < iBackSlash)
                 {
-                    iNextBrace = iNextBrace_;
-                    iNextBrace++;
+                    iGroupStart = iNextBrace + 1;
                     // Braces are matched by nesting depth, so a nested group stays inside its
                     // outer group; a missing brace makes Substring throw.
-                    int iBracketClose = IndexOfNonEscaped(srcText, '}', iNextBrace);
+                    int iBracketClose = IndexOfNonEscaped(srcText, '}', iGroupStart);
                     iContinue = iBracketClose + 1;
-                    string localText = srcText.Substring(iNextBrace, iBracketClose - iNextBrace);
+                    string localText = srcText.Substring(iGroupStart, iBracketClose - iGroupStart);
                     bool linebreak = LineBreakFollows(srcText, iBracketClose);
                     // The group is parsed with copies of the current colour and font, so
                     // formatting changes inside a group do not leak out, while the offset is
@@ -108,24 +107,22 @@ namespace QUADATO.Harness.Exchange.DXF.TextFormaters
                 }
                 else
                 {
-                    iBackSlash = iBackSlash_ + 1;
-                    switch (srcText[iBackSlash])
+                    iCode = iBackSlash + 1;
+                    switch (srcText[iCode])
                     {
                         case 'C':
                             // Codes ending in ';' search from the code itself.
-                            iContinue = srcText.IndexOf(';', iBackSlash) + 1;
-                            color = BaseEntity.Aci2FlexColor(short.Parse(GetSubString(srcText, iBackSlash, iContinue)));
+                            iContinue = srcText.IndexOf(';', iCode) + 1;
+                            color = BaseEntity.Aci2FlexColor(short.Parse(GetSubString(srcText, iCode, iContinue)));
                             break;
                         case 'c':
-                            iContinue = srcText.IndexOf(';', iBackSlash) + 1;
-                            color = BaseEntity.AcadRGB2FlexColor(int.Parse(GetSubString(srcText, iBackSlash, iContinue)));
+                            iContinue = srcText.IndexOf(';', iCode) + 1;
+                            color = BaseEntity.AcadRGB2FlexColor(int.Parse(GetSubString(srcText, iCode, iContinue)));
                             break;
                         case 'F':
                         case 'f':
-                            iContinue = srcText.IndexOf(';', iBackSlash) + 1;
-                            string[] def;
-                            string sd = GetSubString(srcText, iBackSlash, iContinue);
-                            def = sd.Split('|');
+                            iContinue = srcText.IndexOf(';', iCode) + 1;
+                            string[] def = GetSubString(srcText, iCode, iContinue).Split('|');
                             // Each flag field is a letter followed by a digit, as in "b1"; only a
                             // '1' in the second position turns the flag on.
                             bool bold = (def.Length > 1) && (def[1].Length > 1) && (def[1][1] == '1');
@@ -135,25 +132,25 @@ namespace QUADATO.Harness.Exchange.DXF.TextFormaters
                             break;
                         case 'O':
                         case 'o':
-                            iContinue = iBackSlash + 1;
+                            iContinue = iCode + 1;
                             break;
                         case 'L':
-                            iContinue = iBackSlash + 1;
+                            iContinue = iCode + 1;
                             font = new FlexFont(font.FamilyName, font.Size, font.Bold,font.Italic,true) { WidthFactor = font.WidthFactor };
                             break;
                         case 'l':
-                            iContinue = iBackSlash + 1;
+                            iContinue = iCode + 1;
                             font = new FlexFont(font.FamilyName, font.Size, font.Bold, font.Italic,false) { WidthFactor = font.WidthFactor };
                             break;
                         case 'H':
-                            iContinue = srcText.IndexOf(';', iBackSlash) + 1;
+                            iContinue = srcText.IndexOf(';', iCode) + 1;
 
                             // A trailing x or X marks a factor relative to the current size, so
                             // "\H2x;" doubles it; without it the value is an absolute height
                             // scaled into points.
                             char lastCh = srcText[iContinue - 2];
                             bool hasX = (lastCh == 'X') || (lastCh == 'x');
-                            string lastPart = hasX ? srcText.Substring(iBackSlash + 1, (iContinue - iBackSlash) - 3) : srcText.Substring(iBackSlash + 1, (iContinue - iBackSlash) - 2);
+                            string lastPart = hasX ? srcText.Substring(iCode + 1, (iContinue - iCode) - 3) : srcText.Substring(iCode + 1, (iContinue - iCode) - 2);
                             float f = 0;
                             ConvertProp.ParseSingle(lastPart, ref f);
                             if (hasX)
@@ -169,31 +166,31 @@ namespace QUADATO.Harness.Exchange.DXF.TextFormaters
                         case '}':
                             // An escaped brace is output as a literal character with default
                             // spacing.
-                            AddText(texts, srcText[iBackSlash], ref xyOffset, font, color);
-                            iContinue = iBackSlash + 1;
+                            AddText(texts, srcText[iCode], ref xyOffset, font, color);
+                            iContinue = iCode + 1;
                             break;
                         case 'W':
-                            iContinue = srcText.IndexOf(';', iBackSlash) + 1;
+                            iContinue = srcText.IndexOf(';', iCode) + 1;
                             // A width value that does not parse leaves the previous width factor
                             // in place.
-                            if (!TryParseFloat(GetSubString(srcText, iBackSlash, iContinue), out float parsedVal))
+                            if (!TryParseFloat(GetSubString(srcText, iCode, iContinue), out float parsedVal))
                             {
                                 break;
                             }
-                            font.WidthFactor=(parsedVal);
+                            font.WidthFactor = parsedVal;
                             break;
                         case 'A':
-                            iContinue = srcText.IndexOf(';', iBackSlash) + 1;
+                            iContinue = srcText.IndexOf(';', iCode) + 1;
                             // Alignment, overline and the Q/T codes are consumed but have no
                             // effect on the output.
                             break;
                         case 'Q':
                         case 'T':
-                            iContinue = iBackSlash + 1;
+                            iContinue = iCode + 1;
                             break;
                         default:
-                            Logger.Write($"MText: canot parse '\\{srcText[iBackSlash]}'");
-                            iContinue = iBackSlash + 1;
+                            Logger.Write($"MText: canot parse '\\{srcText[iCode]}'");
+                            iContinue = iCode + 1;
                             break;
                     }
                 }
@@ -213,9 +210,9 @@ namespace QUADATO.Harness.Exchange.DXF.TextFormaters
                    && srcText.Substring(iBracketClose + 1).StartsWith(Environment.NewLine);
         }
 
-        private static string GetSubString(string srcText, int iBackSlash, int iContinue)
+        private static string GetSubString(string srcText, int iCode, int iContinue)
         {
-            return srcText.Substring(iBackSlash + 1, iContinue - iBackSlash - 2);
+            return srcText.Substring(iCode + 1, iContinue - iCode - 2);
         }
 
 
@@ -301,17 +298,17 @@ namespace QUADATO.Harness.Exchange.DXF.TextFormaters
             }
 
             string stripped = from.Replace("\\P", "\n");
-            System.Text.RegularExpressions.Regex fontRx = new System.Text.RegularExpressions.Regex(@"\\[C]\d{1,3};",
+            System.Text.RegularExpressions.Regex codeRx = new System.Text.RegularExpressions.Regex(@"\\[C]\d{1,3};",
                 System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            stripped = fontRx.Replace(stripped, "");
-            fontRx = new System.Text.RegularExpressions.Regex(@"\\[f][^;]*;",
+            stripped = codeRx.Replace(stripped, "");
+            codeRx = new System.Text.RegularExpressions.Regex(@"\\[f][^;]*;",
                 System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            stripped = fontRx.Replace(stripped, "");
-            fontRx = new System.Text.RegularExpressions.Regex(@"\\[LO]",
+            stripped = codeRx.Replace(stripped, "");
+            codeRx = new System.Text.RegularExpressions.Regex(@"\\[LO]",
                 System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            stripped = fontRx.Replace(stripped, "");
-            fontRx = new System.Text.RegularExpressions.Regex(@"[\{\}]", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-            stripped = fontRx.Replace(stripped, "");
+            stripped = codeRx.Replace(stripped, "");
+            codeRx = new System.Text.RegularExpressions.Regex(@"[\{\}]", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+            stripped = codeRx.Replace(stripped, "");
             return stripped;
         }
     }
